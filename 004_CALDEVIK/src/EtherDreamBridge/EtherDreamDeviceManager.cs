@@ -6,7 +6,7 @@ using CALDEVIK.LumaxBridge.Protocol;
 namespace CALDEVIK.EtherDreamBridge;
 
 /// <summary>Unabhängiger Ether-Dream-Kanal je verbundener Ziel-IP.</summary>
-internal sealed class EtherDreamDeviceManager : IDisposable
+internal sealed class EtherDreamDeviceManager : IBridgeDeviceManager, IDisposable
 {
     private readonly BridgeLogger _logger;
     private readonly object _sync = new();
@@ -30,7 +30,7 @@ internal sealed class EtherDreamDeviceManager : IDisposable
     /// Listens for broadcasts for 1800 ms and returns devices sorted by IP text; a device seen
     /// twice keeps its last packet.
     /// </summary>
-    internal async Task<IReadOnlyList<BridgeDeviceDescriptor>> ScanAsync(
+    public async Task<IReadOnlyList<BridgeDeviceDescriptor>> ScanAsync(
         CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
@@ -82,7 +82,7 @@ internal sealed class EtherDreamDeviceManager : IDisposable
             .ToArray();
     }
 
-    internal void SetOutputActive(bool active)
+    public void SetOutputActive(bool active)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         lock (_sync)
@@ -103,7 +103,7 @@ internal sealed class EtherDreamDeviceManager : IDisposable
     /// Creates a channel on the first frame for an address and marks output active; blank addresses
     /// are ignored.
     /// </summary>
-    internal void UpdateFrame(BridgeFrameMessage frame)
+    public void UpdateFrame(BridgeFrameMessage frame)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (string.IsNullOrWhiteSpace(frame.DeviceAddress))
@@ -131,7 +131,7 @@ internal sealed class EtherDreamDeviceManager : IDisposable
             frame.ReleaseAtMonotonicMilliseconds);
     }
 
-    internal void StopDevice(string address)
+    public void StopDevice(string address)
     {
         EtherDreamDeviceChannel? channel;
         lock (_sync)
@@ -141,7 +141,7 @@ internal sealed class EtherDreamDeviceManager : IDisposable
         channel?.StopOutput();
     }
 
-    internal void StopAll()
+    public void StopAll()
     {
         lock (_sync)
         {

@@ -37,7 +37,7 @@ internal static class Program
         }
         using BridgeLogger logger = new(logPath);
         using EtherDreamDeviceManager devices = new(logger);
-        using EtherDreamBridgeServer server = new(pipeName, devices, logger);
+        using BridgeServer server = new(pipeName, devices, logger, "CALDEVIK.EtherDreamBridge", "Ether Dream");
         using CancellationTokenSource shutdown = new();
         // A parent id of 0 or below, or an unparsable one, means nothing cancels shutdown except
         // the server ending.

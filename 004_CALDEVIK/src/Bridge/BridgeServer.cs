@@ -2,20 +2,35 @@ using System.IO.Pipes;
 using System.Text.Json;
 using CALDEVIK.LumaxBridge.Protocol;
 
-namespace CALDEVIK.EtherDreamBridge;
+namespace CALDEVIK;
 
-internal sealed class EtherDreamBridgeServer : IDisposable
+/// <summary>What every bridge's device manager offers the shared pipe server.</summary>
+internal interface IBridgeDeviceManager
+{
+    Task<IReadOnlyList<BridgeDeviceDescriptor>> ScanAsync(CancellationToken cancellationToken);
+    void SetOutputActive(bool active);
+    void UpdateFrame(BridgeFrameMessage frame);
+    void StopDevice(string address);
+    void StopAll();
+}
+
+/// <summary>The pipe server shared by every bridge; only its name and device kind differ.</summary>
+internal sealed class BridgeServer : IDisposable
 {
     private readonly string _pipeName;
-    private readonly EtherDreamDeviceManager _devices;
+    private readonly IBridgeDeviceManager _devices;
     private readonly BridgeLogger _logger;
+    private readonly string _bridgeName;
+    private readonly string _deviceKind;
     private bool _shutdownRequested;
 
-    internal EtherDreamBridgeServer(string pipeName, EtherDreamDeviceManager devices, BridgeLogger logger)
+    internal BridgeServer(string pipeName, IBridgeDeviceManager devices, BridgeLogger logger, string bridgeName, string deviceKind)
     {
         _pipeName = pipeName;
         _devices = devices;
         _logger = logger;
+        _bridgeName = bridgeName;
+        _deviceKind = deviceKind;
     }
 
     /// <summary>
@@ -71,7 +86,7 @@ internal sealed class EtherDreamBridgeServer : IDisposable
                 switch (command)
                 {
                     case BridgeCommand.Ping:
-                        message = "CALDEVIK.EtherDreamBridge ready";
+                        message = $"{_bridgeName} ready";
                         break;
                     case BridgeCommand.ScanDevices:
                     // All three scan commands run the same scan here.
@@ -79,7 +94,7 @@ internal sealed class EtherDreamBridgeServer : IDisposable
                     case BridgeCommand.ScanUsbDevices:
                         IReadOnlyList<BridgeDeviceDescriptor> descriptors = await _devices.ScanAsync(cancellationToken).ConfigureAwait(false);
                         responseData = JsonSerializer.SerializeToUtf8Bytes(descriptors);
-                        message = $"{descriptors.Count} Ether Dream device(s) found";
+                        message = $"{descriptors.Count} {_deviceKind} device(s) found";
                         break;
                     case BridgeCommand.SetOutputActive:
                         // An empty payload turns output off.

@@ -1,7 +1,8 @@
 using System.Text;
 
-namespace CALDEVIK.EtherDreamBridge;
+namespace CALDEVIK;
 
+/// <summary>Diagnostic log shared by every bridge; each names itself by its process.</summary>
 internal sealed class BridgeLogger : IDisposable
 {
     /// <summary>
@@ -9,14 +10,14 @@ internal sealed class BridgeLogger : IDisposable
     /// process.
     /// </summary>
     internal static bool FileLoggingEnabled { get; } = ReadFlag();
-    private readonly string _path;
+    private readonly string? _path;
     private bool _disposed;
     private readonly object _sync = new();
 
-    internal BridgeLogger(string path)
+    internal BridgeLogger(string? path = null)
     {
         _path = path;
-        Write("INFO", "CALDEVIK.EtherDreamBridge started. Architecture: " + (Environment.Is64BitProcess ? "x64" : "x86 WRONG"));
+        Write("INFO", AppDomain.CurrentDomain.FriendlyName + " started. Architecture: " + (Environment.Is64BitProcess ? "x64" : "x86"));
     }
 
     internal void Write(string level, string message)
