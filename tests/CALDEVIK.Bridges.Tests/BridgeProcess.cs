@@ -1,0 +1,60 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Text.Json;
+using CALDEVIK.LumaxBridge.Protocol;
+
+namespace CALDEVIK.Bridges.Tests;
+
+/// <summary>Starts a built bridge as the player does and speaks the pipe protocol with it.</summary>
+internal sealed class BridgeProcess : IDisposable
+{
+    private readonly NamedPipeClientStream _pipe;
+    private int _requestId;
+
+    internal Process Process { get; }
+
+    internal BridgeProcess(string assemblyName)
+    {
+        string pipeName = $"{assemblyName}.Test.{Guid.NewGuid():N}";
+        Process = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, assemblyName + ".dll"), "--pipe", pipeName, "--parent", Environment.ProcessId.ToString() },
+        })!;
+        _pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        _pipe.Connect(20_000);
+    }
+
+    internal async Task<(BridgeResponse Response, byte[] Data)> SendAsync(BridgeCommand command, byte[]? payload = null)
+    {
+        int requestId = ++_requestId;
+        await LumaxBridgeProtocol.WriteMessageAsync(_pipe, command, requestId, payload ?? [], CancellationToken.None);
+        (BridgeCommand replyCommand, int replyId, byte[] reply) = await LumaxBridgeProtocol.ReadMessageAsync(_pipe, CancellationToken.None);
+        Assert.Equal((command, requestId), (replyCommand, replyId));
+        BridgeResponse response = LumaxBridgeProtocol.DecodeResponse(reply);
+        return (response, response.Payload);
+    }
+
+    internal async Task<BridgeDeviceDescriptor[]> ScanAsync(BridgeCommand command = BridgeCommand.ScanDevices)
+    {
+        (BridgeResponse response, byte[] data) = await SendAsync(command);
+        Assert.True(response.Success, response.Message);
+        return JsonSerializer.Deserialize<BridgeDeviceDescriptor[]>(data)!;
+    }
+
+    internal static byte[] AddressPayload(string address)
+    {
+        using var memory = new MemoryStream();
+        using (var writer = new BinaryWriter(memory)) LumaxBridgeProtocol.WriteString(writer, address);
+        return memory.ToArray();
+    }
+
+    internal static BridgeFrameMessage Frame(string address, string kind, params BridgePoint20[] points) =>
+        new(1, address, kind, 20_000, points);
+
+    public void Dispose()
+    {
+        _pipe.Dispose();
+        if (!Process.WaitForExit(5000)) Process.Kill(entireProcessTree: true);
+        Process.Dispose();
+    }
+}
