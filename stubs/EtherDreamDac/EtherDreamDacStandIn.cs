@@ -25,6 +25,8 @@ public sealed class EtherDreamDacStandIn : IDisposable
     public static EtherDreamDacStandIn Start()
     {
         var dac = new EtherDreamDacStandIn();
+        // Lets a new run bind the port while connections of the last one are still closing.
+        dac._listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         dac._listener.Start();
         _ = dac.AnnounceAsync();
         _ = dac.AcceptAsync();
