@@ -8,7 +8,7 @@ namespace CALDEVIK.MambaLegacyBridge;
 /// Owns every loaded driver and the device endpoints it exposes. All public members take _sync,
 /// because native driver calls are not assumed to be reentrant.
 /// </summary>
-internal sealed class MambaLegacyDeviceManager : IDisposable
+internal sealed class MambaLegacyDeviceManager : IDisposable, IBridgeDeviceManager
 {
     private readonly BridgeLogger _logger;
     /// <summary>
@@ -30,7 +30,7 @@ internal sealed class MambaLegacyDeviceManager : IDisposable
 
     internal MambaLegacyDeviceManager(BridgeLogger logger) => _logger = logger;
 
-    internal IReadOnlyList<BridgeDeviceDescriptor> ScanDevices()
+    public IReadOnlyList<BridgeDeviceDescriptor> ScanDevices()
     {
         lock (_sync)
         {
@@ -46,7 +46,9 @@ internal sealed class MambaLegacyDeviceManager : IDisposable
         }
     }
 
-    internal void SetOutputActive(bool active)
+    public Task<IReadOnlyList<BridgeDeviceDescriptor>> ScanAsync(CancellationToken cancellationToken) => Task.FromResult(ScanDevices());
+
+    public void SetOutputActive(bool active)
     {
         lock (_sync)
         {
@@ -55,7 +57,7 @@ internal sealed class MambaLegacyDeviceManager : IDisposable
         }
     }
 
-    internal void UpdateFrame(BridgeFrameMessage frame)
+    public void UpdateFrame(BridgeFrameMessage frame)
     {
         lock (_sync)
         {
@@ -77,7 +79,7 @@ internal sealed class MambaLegacyDeviceManager : IDisposable
         }
     }
 
-    internal void StopDevice(string address)
+    public void StopDevice(string address)
     {
         lock (_sync)
         {
@@ -88,7 +90,7 @@ internal sealed class MambaLegacyDeviceManager : IDisposable
         }
     }
 
-    internal void StopAll()
+    public void StopAll()
     {
         lock (_sync) StopAllCore();
     }

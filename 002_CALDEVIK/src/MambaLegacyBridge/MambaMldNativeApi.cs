@@ -5,10 +5,10 @@ using System.Runtime.InteropServices;
 namespace CALDEVIK.MambaLegacyBridge;
 
 /// <summary>
-/// Pack = 1 gives a fixed 16-byte record in field order. Fields must not be reordered or resized,
+/// Pack = 1 and Size = 16 give a fixed 16-byte record in field order (the last byte is padding). Fields must not be reordered or resized,
 /// since arrays are passed to MLDraw as raw memory.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 1)]
+[StructLayout(LayoutKind.Sequential, Pack = 1, Size = 16)]
 internal struct MambaMldPoint
 {
     internal ushort X;

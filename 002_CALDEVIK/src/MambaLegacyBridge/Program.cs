@@ -31,7 +31,7 @@ internal static class Program
         // Disposal runs in reverse order, so the server stops first and then the devices halt and
         // unload their drivers.
         using var devices = new MambaLegacyDeviceManager(logger);
-        using var server = new MambaLegacyBridgeServer(pipeName, devices, logger);
+        using var server = new BridgeServer(pipeName, devices, logger, "CALDEVIK.MambaLegacyBridge", "Mamba");
         try { await server.RunAsync(shutdown.Token).ConfigureAwait(false); }
         catch (OperationCanceledException) { }
         catch (Exception exception) { logger.Write("FATAL", exception.ToString()); }
