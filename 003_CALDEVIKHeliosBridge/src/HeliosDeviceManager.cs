@@ -3,7 +3,7 @@ using System.IO;
 
 namespace CALDEVIK.HeliosBridge;
 
-internal sealed class HeliosDeviceManager : IDisposable
+internal sealed class HeliosDeviceManager : IBridgeDeviceManager, IDisposable
 {
     private readonly BridgeLogger _logger;
     /// <summary>
@@ -41,6 +41,8 @@ internal sealed class HeliosDeviceManager : IDisposable
     }
 
     internal bool IsSdkAvailable => _api is not null;
+
+    public Task<IReadOnlyList<BridgeDeviceDescriptor>> ScanAsync(CancellationToken cancellationToken) => Task.FromResult(ScanDevices());
 
     internal IReadOnlyList<BridgeDeviceDescriptor> ScanDevices()
     {
@@ -85,7 +87,7 @@ internal sealed class HeliosDeviceManager : IDisposable
         }
     }
 
-    internal void SetOutputActive(bool active)
+    public void SetOutputActive(bool active)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         lock (_sync)
@@ -99,7 +101,7 @@ internal sealed class HeliosDeviceManager : IDisposable
         }
     }
 
-    internal void UpdateFrame(BridgeFrameMessage frame)
+    public void UpdateFrame(BridgeFrameMessage frame)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (_api is null)
@@ -139,7 +141,7 @@ internal sealed class HeliosDeviceManager : IDisposable
             frame.ReleaseAtMonotonicMilliseconds);
     }
 
-    internal void StopDevice(string address)
+    public void StopDevice(string address)
     {
         HeliosDeviceChannel? channel;
         lock (_sync)
@@ -149,7 +151,7 @@ internal sealed class HeliosDeviceManager : IDisposable
         channel?.StopOutput();
     }
 
-    internal void StopAll()
+    public void StopAll()
     {
         lock (_sync)
         {

@@ -13,13 +13,15 @@ internal sealed class BridgeProcess : IDisposable
 
     internal Process Process { get; }
 
-    internal BridgeProcess(string assemblyName)
+    internal BridgeProcess(string assemblyName, IDictionary<string, string>? environment = null)
     {
         string pipeName = $"{assemblyName}.Test.{Guid.NewGuid():N}";
-        Process = Process.Start(new ProcessStartInfo("dotnet")
+        var start = new ProcessStartInfo("dotnet")
         {
             ArgumentList = { Path.Combine(AppContext.BaseDirectory, assemblyName + ".dll"), "--pipe", pipeName, "--parent", Environment.ProcessId.ToString() },
-        })!;
+        };
+        foreach ((string name, string value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
+        Process = Process.Start(start)!;
         _pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         _pipe.Connect(20_000);
     }
