@@ -34,7 +34,7 @@ internal static class Program
 
         using var logger = new BridgeLogger(logPath);
         using var devices = new LumaxDeviceManager(logger);
-        using var server = new LumaxBridgeServer(pipeName, devices, logger);
+        using var server = new BridgeServer(pipeName, devices, logger, "CALDEVIK.LumaxBridge", "Lumax");
         using var shutdown = new CancellationTokenSource();
         // Without a valid --parent id, parent monitoring is skipped and only the server decides
         // when to stop.

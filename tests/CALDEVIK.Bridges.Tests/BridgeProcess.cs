@@ -11,15 +11,21 @@ internal sealed class BridgeProcess : IDisposable
     private readonly NamedPipeClientStream _pipe;
     private int _requestId;
 
-    internal Process Process { get; }
+    /// <summary>Null when the bridge's server runs in the test process.</summary>
+    internal Process? Process { get; }
 
-    internal BridgeProcess(string assemblyName)
+    internal BridgeProcess(string assemblyName) : this($"{assemblyName}.Test.{Guid.NewGuid():N}", assemblyName)
     {
-        string pipeName = $"{assemblyName}.Test.{Guid.NewGuid():N}";
-        Process = Process.Start(new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { Path.Combine(AppContext.BaseDirectory, assemblyName + ".dll"), "--pipe", pipeName, "--parent", Environment.ProcessId.ToString() },
-        })!;
+    }
+
+    /// <summary>Without an assembly name, connects to a server already serving pipeName in-process.</summary>
+    internal BridgeProcess(string pipeName, string? assemblyName)
+    {
+        if (assemblyName is not null)
+            Process = Process.Start(new ProcessStartInfo("dotnet")
+            {
+                ArgumentList = { Path.Combine(AppContext.BaseDirectory, assemblyName + ".dll"), "--pipe", pipeName, "--parent", Environment.ProcessId.ToString() },
+            })!;
         _pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         _pipe.Connect(20_000);
     }
@@ -54,6 +60,7 @@ internal sealed class BridgeProcess : IDisposable
     public void Dispose()
     {
         _pipe.Dispose();
+        if (Process is null) return;
         if (!Process.WaitForExit(5000)) Process.Kill(entireProcessTree: true);
         Process.Dispose();
     }

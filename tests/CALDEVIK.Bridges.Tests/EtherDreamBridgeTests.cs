@@ -35,7 +35,7 @@ public sealed class EtherDreamBridgeTests
 
         (BridgeResponse shutdown, _) = await bridge.SendAsync(BridgeCommand.Shutdown);
         Assert.True(shutdown.Success);
-        Assert.True(bridge.Process.WaitForExit(10_000));
+        Assert.True(bridge.Process!.WaitForExit(10_000));
     }
 
     [Fact]
