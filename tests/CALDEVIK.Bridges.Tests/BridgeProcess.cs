@@ -11,17 +11,26 @@ internal sealed class BridgeProcess : IDisposable
     private readonly NamedPipeClientStream _pipe;
     private int _requestId;
 
-    internal Process Process { get; }
+    /// <summary>Null when the bridge's server runs in the test process.</summary>
+    internal Process? Process { get; }
 
     internal BridgeProcess(string assemblyName, params (string Name, string Value)[] environment)
+        : this($"{assemblyName}.Test.{Guid.NewGuid():N}", assemblyName, environment)
     {
-        string pipeName = $"{assemblyName}.Test.{Guid.NewGuid():N}";
-        var start = new ProcessStartInfo("dotnet")
+    }
+
+    /// <summary>Without an assembly name, connects to a server already serving pipeName in-process.</summary>
+    internal BridgeProcess(string pipeName, string? assemblyName, params (string Name, string Value)[] environment)
+    {
+        if (assemblyName is not null)
         {
-            ArgumentList = { Path.Combine(AppContext.BaseDirectory, assemblyName + ".dll"), "--pipe", pipeName, "--parent", Environment.ProcessId.ToString() },
-        };
-        foreach ((string name, string value) in environment) start.Environment[name] = value;
-        Process = Process.Start(start)!;
+            var start = new ProcessStartInfo("dotnet")
+            {
+                ArgumentList = { Path.Combine(AppContext.BaseDirectory, assemblyName + ".dll"), "--pipe", pipeName, "--parent", Environment.ProcessId.ToString() },
+            };
+            foreach ((string name, string value) in environment) start.Environment[name] = value;
+            Process = Process.Start(start)!;
+        }
         _pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         _pipe.Connect(20_000);
     }
@@ -56,6 +65,7 @@ internal sealed class BridgeProcess : IDisposable
     public void Dispose()
     {
         _pipe.Dispose();
+        if (Process is null) return;
         if (!Process.WaitForExit(5000)) Process.Kill(entireProcessTree: true);
         Process.Dispose();
     }

@@ -28,7 +28,7 @@ public sealed class HeliosBridgeTests
             Assert.True(SpinWait.SpinUntil(() => File.ReadAllLines(record).LastOrDefault() == "stop", 5000));
 
             Assert.True((await bridge.SendAsync(BridgeCommand.Shutdown)).Response.Success);
-            Assert.True(bridge.Process.WaitForExit(10_000));
+            Assert.True(bridge.Process!.WaitForExit(10_000));
         }
         finally
         {

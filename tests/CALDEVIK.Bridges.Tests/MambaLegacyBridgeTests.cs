@@ -28,7 +28,7 @@ public sealed class MambaLegacyBridgeTests
         Assert.Equal("halt 1", File.ReadAllLines(log)[^1]);
 
         Assert.True((await bridge.SendAsync(BridgeCommand.Shutdown)).Response.Success);
-        Assert.True(bridge.Process.WaitForExit(10_000));
+        Assert.True(bridge.Process!.WaitForExit(10_000));
         File.Delete(log);
     }
 
