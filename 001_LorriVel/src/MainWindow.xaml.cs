@@ -496,7 +496,7 @@ public partial class MainWindow : Window
             _networkStatuses = statuses;
             _previewComposer.SetNetworkStatuses(statuses);
             UpdateSynqRayStatusUi(force: true);
-            var configured = statuses.Count(status => status.State != LaserReachability.NetworkDisabled);
+            var configured = statuses.Count(status => status.State != LaserReachability.Disabled);
             var reachable = statuses.Where(status => status.State == LaserReachability.Reachable).ToArray();
             var reachableCount = reachable.Length;
             if (reachableCount > 0)
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
         }
 
         var stable = snapshots.Count(snapshot => snapshot.State == SynqRayDeviceState.Stable);
-        var warning = snapshots.Count(snapshot => snapshot.State is SynqRayDeviceState.Connecting or SynqRayDeviceState.NoRoute);
+        var warning = snapshots.Count(snapshot => snapshot.State is SynqRayDeviceState.Warning or SynqRayDeviceState.Recovering);
         var fault = snapshots.Count(snapshot => snapshot.State == SynqRayDeviceState.Fault);
         var lead = _hardware.GetSynqRayRecommendedLeadMilliseconds(_settings);
         SynqRayStatusText.Text = $"SynqRay: aktiv · {snapshots.Count} Ausgänge · stabil {stable} · Warnungen {warning} · Fehler {fault} · Vorlauf {lead} ms";

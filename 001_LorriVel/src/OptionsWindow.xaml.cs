@@ -323,7 +323,7 @@ public partial class OptionsWindow : Window
         {
             RefreshSynqRayStatusUi();
             LaserNetworkStatus[] activeStatuses = statuses
-                .Where(status => status.State != LaserReachability.Unconfigured)
+                .Where(status => status.State != LaserReachability.Disabled)
                 .OrderBy(status => status.LaserId)
                 .ToArray();
             if (activeStatuses.Length == 0)
@@ -357,7 +357,7 @@ public partial class OptionsWindow : Window
         }
 
         int stable = snapshots.Count(snapshot => snapshot.State == SynqRayDeviceState.Stable);
-        int warning = snapshots.Count(snapshot => snapshot.State is SynqRayDeviceState.Unstable or SynqRayDeviceState.Degraded);
+        int warning = snapshots.Count(snapshot => snapshot.State is SynqRayDeviceState.Warning or SynqRayDeviceState.Recovering);
         int fault = snapshots.Count(snapshot => snapshot.State == SynqRayDeviceState.Fault);
         int recommended = _hardware.GetSynqRayRecommendedLeadMilliseconds(_settings);
         SynqRaySummaryText.Text = $"SynqRay aktiv · {snapshots.Count} Ausgänge · stabil {stable} · Warnungen {warning} · Fehler {fault} · gemeinsamer Vorlauf {recommended} ms";

@@ -69,6 +69,15 @@ public sealed class CalibrationPreviewControl : FrameworkElement
         // Detaches the handlers on unload so the source objects stop holding a reference to this
         // control.
         Unloaded += (_, _) => Unsubscribe(Laser, Safety, SelectedZone);
+        // A TabControl unloads hidden tabs; on load again the handlers are taken back (detached
+        // first so the first load does not attach them twice) and the preview repaints.
+        Loaded += (_, _) =>
+        {
+            Unsubscribe(Laser, Safety, SelectedZone);
+            foreach (var value in new object?[] { Laser, Safety, SelectedZone })
+                if (value is INotifyPropertyChanged notify) notify.PropertyChanged += Source_PropertyChanged;
+            InvalidateVisual();
+        };
     }
 
     /// <summary>

@@ -218,7 +218,7 @@ internal sealed class HardwareFrameComposer
         var points = LaserFrameConverter.Convert(working, brightness, red, green, blue, config.ScannerPps,
             useFixedScannerGeometry);
         return new HardwareLaserFrame(config.LaserId, config.Address.Trim(),
-            config.DeviceKind ?? "", config.ScannerPps, points, frameDropCount: 0);
+            config.DeviceKind ?? "", config.ScannerPps, points, ReleaseAtMonotonicMilliseconds: 0);
     }
 
     private static IReadOnlyList<LaserLayerSegment> ApplyFinalEightDegreeGeometryGuard(
@@ -493,7 +493,7 @@ internal sealed class HardwareFrameComposer
             // calibration check, but emit deterministic blanking so the
             // Lumax controller never receives a beam-damaging held point.
             // Ordinary artwork—including colored single vertices—remains untouched.
-            result.Add(new LaserLayerSegment(Colors.Black, segment.Points, useGradient: false,
+            result.Add(new LaserLayerSegment(Colors.Black, segment.Points, pointColors: null, useGradient: false,
                 scannerReady: segment.ScannerReady));
         }
         return result;
@@ -671,7 +671,7 @@ internal sealed class HardwareFrameComposer
         foreach (var segment in segments)
         {
             if (segment.Points.Count == 0) continue;
-            result.Add(new LaserLayerSegment(Colors.Black, segment.Points, useGradient: false,
+            result.Add(new LaserLayerSegment(Colors.Black, segment.Points, pointColors: null, useGradient: false,
                 scannerReady: segment.ScannerReady));
         }
         return result;
@@ -768,7 +768,7 @@ internal sealed class HardwareFrameComposer
         var white = Colors.White;
         var teal = Color.FromRgb(80, 220, 255);
         const double left = 90, top = 70, right = 1190, bottom = 690;
-        if (pattern is CalibrationPattern.Rectangle or CalibrationPattern.Grid)
+        if (pattern is CalibrationPattern.Frame or CalibrationPattern.Grid)
         {
             segments.Add(Segment(white, new Point(left, top), new Point(right, top), new Point(right, bottom),
                 new Point(left, bottom), new Point(left, top)));

@@ -64,7 +64,7 @@ internal sealed class LanSynchronizationService
         return new LanSynchronizationMeasurementResult(measurements);
     }
 
-    private static async Task<LanSynchronizationDeviceMeasurement> MeasureDeviceAsync(
+    internal static async Task<LanSynchronizationDeviceMeasurement> MeasureDeviceAsync(
         LaserOutputConfig laser, int samples, CancellationToken cancellationToken)
     {
         // Lasers driven through a bridge have no address to ping. They count as successful with
@@ -230,13 +230,13 @@ internal sealed class LanSynchronizationService
         double baseLatency = laser.LanSyncMeasurementValid
             ? Math.Max(0, laser.LanSyncRoundTripMs / 2)
             : Math.Max(0, fallbackLatencyMilliseconds);
-        // The manual offset may be negative. The result stays between 0 and the maximum
-        // compensation.
-        return Math.Clamp(baseLatency + laser.LanSyncManualOffsetMs, 0,
+        // A positive manual offset means a later start, so it shortens the advance; a negative one
+        // lengthens it. The result stays between 0 and the maximum compensation.
+        return Math.Clamp(baseLatency - laser.LanSyncManualOffsetMs, 0,
             settings.LanSynchronizationMaximumCompensationMs);
     }
 
-    private static double ResolveFallbackLatency(IReadOnlyList<LaserOutputConfig> lasers)
+    internal static double ResolveFallbackLatency(IReadOnlyList<LaserOutputConfig> lasers)
     {
         var knownLatencies = lasers
             .Where(laser => laser.LanSyncMeasurementValid)
@@ -246,7 +246,7 @@ internal sealed class LanSynchronizationService
         return knownLatencies.Count == 0 ? 0 : Percentile(knownLatencies, 0.5);
     }
 
-    private static LaserOutputConfig? ResolveLaser(MiniPlayerSettings settings, int laserId)
+    internal static LaserOutputConfig? ResolveLaser(MiniPlayerSettings settings, int laserId)
     {
         // The laser ID is tried first as a 1-based position in the list. Only if that is out of
         // range does the search by LaserId run. The positional hit is not checked against LaserId.

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
+using System.IO.Compression;
 using LorriVel.Models;
 
 namespace LorriVel.Services;
