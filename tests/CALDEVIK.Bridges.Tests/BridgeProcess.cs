@@ -52,6 +52,16 @@ internal sealed class BridgeProcess : IDisposable
         return JsonSerializer.Deserialize<BridgeDeviceDescriptor[]>(data)!;
     }
 
+    /// <summary>A frame for an address the bridge rejects fails naming it, and the bridge goes on serving.</summary>
+    internal async Task AssertFrameRejectedAsync(string address, string kind)
+    {
+        (BridgeResponse update, _) = await SendAsync(BridgeCommand.UpdateFrame,
+            LumaxBridgeProtocol.EncodeFrame(Frame(address, kind, new BridgePoint20(1, 1, 1, 1, 1, 1))));
+        Assert.False(update.Success);
+        Assert.Contains(address, update.Message);
+        Assert.True((await SendAsync(BridgeCommand.Ping)).Response.Success);
+    }
+
     internal static byte[] AddressPayload(string address)
     {
         using var memory = new MemoryStream();

@@ -43,12 +43,7 @@ public sealed class EtherDreamBridgeTests
     {
         using var bridge = new BridgeProcess("CALDEVIK.EtherDreamBridge");
 
-        (BridgeResponse update, _) = await bridge.SendAsync(BridgeCommand.UpdateFrame,
-            LumaxBridgeProtocol.EncodeFrame(BridgeProcess.Frame("etherdream:not-an-ip", "Ether Dream", new BridgePoint20(1, 1, 1, 1, 1, 1))));
-        Assert.False(update.Success);
-        Assert.Contains("etherdream:not-an-ip", update.Message);
-
-        Assert.True((await bridge.SendAsync(BridgeCommand.Ping)).Response.Success);
+        await bridge.AssertFrameRejectedAsync("etherdream:not-an-ip", "Ether Dream");
         Assert.True((await bridge.SendAsync(BridgeCommand.Shutdown)).Response.Success);
     }
 }

@@ -41,12 +41,7 @@ public sealed class HeliosBridgeTests
     {
         using var bridge = new BridgeProcess("CALDEVIK.HeliosBridge");
 
-        (BridgeResponse update, _) = await bridge.SendAsync(BridgeCommand.UpdateFrame,
-            LumaxBridgeProtocol.EncodeFrame(BridgeProcess.Frame("helios:7", "Helios USB", new BridgePoint20(1, 1, 1, 1, 1, 1))));
-        Assert.False(update.Success);
-        Assert.Contains("helios:7", update.Message);
-
-        Assert.True((await bridge.SendAsync(BridgeCommand.Ping)).Response.Success);
+        await bridge.AssertFrameRejectedAsync("helios:7", "Helios USB");
         Assert.True((await bridge.SendAsync(BridgeCommand.Shutdown)).Response.Success);
     }
 }

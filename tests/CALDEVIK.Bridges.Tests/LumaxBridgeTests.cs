@@ -48,11 +48,7 @@ public sealed class LumaxBridgeTests
     {
         await ServeAsync(async bridge =>
         {
-            (BridgeResponse update, _) = await bridge.SendAsync(BridgeCommand.UpdateFrame,
-                LumaxBridgeProtocol.EncodeFrame(BridgeProcess.Frame("usb:2", "Lumax USB", new BridgePoint20(1, 1, 1, 1, 1, 1))));
-            Assert.False(update.Success);
-            Assert.Contains("usb:2", update.Message);
-            Assert.True((await bridge.SendAsync(BridgeCommand.Ping)).Response.Success);
+            await bridge.AssertFrameRejectedAsync("usb:2", "Lumax USB");
         });
     }
 

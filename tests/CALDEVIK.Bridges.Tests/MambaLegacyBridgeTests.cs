@@ -38,12 +38,7 @@ public sealed class MambaLegacyBridgeTests
         using var bridge = new BridgeProcess("CALDEVIK.MambaLegacyBridge");
         Assert.True((await bridge.SendAsync(BridgeCommand.SetOutputActive, [1])).Response.Success);
 
-        (BridgeResponse update, _) = await bridge.SendAsync(BridgeCommand.UpdateFrame,
-            LumaxBridgeProtocol.EncodeFrame(BridgeProcess.Frame("mamba:000000000000:0", "Mamba MLD", new BridgePoint20(1, 1, 1, 1, 1, 1))));
-        Assert.False(update.Success);
-        Assert.Contains("mamba:000000000000:0", update.Message);
-
-        Assert.True((await bridge.SendAsync(BridgeCommand.Ping)).Response.Success);
+        await bridge.AssertFrameRejectedAsync("mamba:000000000000:0", "Mamba MLD");
         Assert.True((await bridge.SendAsync(BridgeCommand.Shutdown)).Response.Success);
     }
 }
