@@ -46,10 +46,7 @@ public sealed class LumaxBridgeTests
     [Fact]
     public async Task FrameForACardTheDllDoesNotReportFailsAndTheBridgeGoesOn()
     {
-        await ServeAsync(async bridge =>
-        {
-            await bridge.AssertFrameRejectedAsync("usb:2", "Lumax USB");
-        });
+        await ServeAsync(bridge => bridge.AssertFrameRejectedAsync("usb:2", "Lumax USB"));
     }
 
     private static string[] Frames(string record) =>

@@ -30,7 +30,7 @@ internal sealed class MambaLegacyDeviceManager : IDisposable, IBridgeDeviceManag
 
     internal MambaLegacyDeviceManager(BridgeLogger logger) => _logger = logger;
 
-    public IReadOnlyList<BridgeDeviceDescriptor> ScanDevices()
+    internal IReadOnlyList<BridgeDeviceDescriptor> ScanDevices()
     {
         lock (_sync)
         {

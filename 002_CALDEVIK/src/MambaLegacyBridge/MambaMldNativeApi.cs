@@ -5,8 +5,8 @@ using System.Runtime.InteropServices;
 namespace CALDEVIK.MambaLegacyBridge;
 
 /// <summary>
-/// Pack = 1 and Size = 16 give a fixed 16-byte record in field order (the last byte is padding). Fields must not be reordered or resized,
-/// since arrays are passed to MLDraw as raw memory.
+/// Pack = 1 and Size = 16 give a fixed 16-byte record in field order (the last byte is padding).
+/// Fields must not be reordered or resized, since arrays are passed to MLDraw as raw memory.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 1, Size = 16)]
 internal struct MambaMldPoint
