@@ -537,6 +537,8 @@ public partial class MainWindow : Window
         SynqRayStatusText.Foreground = fault > 0 ? Brushes.OrangeRed
             : warning > 0 ? Brushes.Gold
             : Brushes.LightGreen;
+        // As in the options dialog: a probe already running is joined, and its results show on a later refresh.
+        _hardware.ProbeSynqRayNowAsync();
     }
 
     private void Network_LoadUpdated(object? sender, NetworkLoadSnapshot load)

@@ -6,7 +6,7 @@ using Stubs.EtherDreamDac;
 
 namespace LorriVel.Tests;
 
-/// <summary>The router in the player's assembly drives the built Ether Dream bridge and the stand-in DAC.</summary>
+/// <summary>The router in the player's assembly drives the built Ether Dream and Mamba bridges and their stand-ins.</summary>
 public sealed class DacBridgeRouterTests
 {
     private const string Address = "etherdream:127.0.0.1";
@@ -24,17 +24,24 @@ public sealed class DacBridgeRouterTests
     }
 
     [Fact]
-    public async Task FrameReachesTheDacWhileARejectedAddressFailsOnlyItsFrame()
+    public async Task FramesReachTheDacAndTheMambaDriverWhileARejectedAddressFailsOnlyItsFrame()
     {
+        string log = Path.GetTempFileName();
+        // The router starts the Mamba bridge, which inherits this and hands it to the stand-in driver.
+        Environment.SetEnvironmentVariable("MAMBA_DRIVER_LOG", log);
         using EtherDreamDacStandIn dac = EtherDreamDacStandIn.Start();
         using DacBridgeRouter router = new();
+        BridgeDeviceDescriptor mamba = (await router.ScanDevicesAsync(CancellationToken.None)).First(device => device.Kind == "Mamba MLD");
 
         DacBridgeUpdateResult result = await router.UpdateFramesAsync(
-            [Frame(Address), Frame("etherdream:not-an-ip")], CancellationToken.None);
+            [Frame(Address), Frame(mamba.Address) with { DeviceKind = mamba.Kind }, Frame("etherdream:not-an-ip")], CancellationToken.None);
+        Environment.SetEnvironmentVariable("MAMBA_DRIVER_LOG", null);
 
-        Assert.Equal((1, 1), (result.SubmittedFrames, result.FailedFrames));
+        Assert.Equal((2, 1), (result.SubmittedFrames, result.FailedFrames));
         Assert.Contains("etherdream:not-an-ip", Assert.Single(result.Errors));
         Assert.True(dac.WaitForPoints(points => points.Any(p => p is { R: 40000, G: 20000 }), Timeout));
+        Assert.Contains(File.ReadAllLines(log), line => line.StartsWith($"draw {mamba.Address[^1]} 20000 1: 1024,1024,"));
+        File.Delete(log);
     }
 
     [Fact]

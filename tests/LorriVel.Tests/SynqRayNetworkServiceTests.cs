@@ -29,6 +29,11 @@ public sealed class SynqRayNetworkServiceTests
         scheduled = service.ApplySchedule(frames, settings, out target);
         Assert.Equal(2, target - scheduled[0].ReleaseAtMonotonicMilliseconds);
 
+        // An offset larger than the path releases the output after the target by the difference.
+        settings.Lasers[1].SynqRayManualOffsetMilliseconds = 35;
+        scheduled = service.ApplySchedule(frames, settings, out target);
+        Assert.Equal(15, scheduled[1].ReleaseAtMonotonicMilliseconds - target);
+
         settings.SynqRayNetworkEnabled = false;
         Assert.Same(frames, service.ApplySchedule(frames, settings, out target));
         Assert.Equal(0, target);

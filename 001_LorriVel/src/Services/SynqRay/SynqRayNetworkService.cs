@@ -55,7 +55,7 @@ internal sealed class SynqRayNetworkService
     }
 
     /// <summary>
-    /// Base lead + largest advance + half the largest measured jitter + safety margin; 0 while
+    /// Base lead + largest advance above zero + half the largest measured jitter + safety margin; 0 while
     /// SynqRay is off or fewer than two active outputs have an address.
     /// </summary>
     internal int GetRecommendedLeadMilliseconds(IReadOnlyList<LaserOutputConfig> lasers, SynqRayRuntimeOptions options)
@@ -65,7 +65,7 @@ internal sealed class SynqRayNetworkService
             return 0;
         options = options.Normalize();
         double fallback = LanSynchronizationService.ResolveFallbackLatency(active);
-        double maxAdvance = active.Max(laser => GetAdvanceMilliseconds(laser, fallback));
+        double maxAdvance = Math.Max(0, active.Max(laser => GetAdvanceMilliseconds(laser, fallback)));
         double maxHalfJitter = active.Where(laser => laser.LanSyncMeasurementValid)
             .Select(laser => Math.Max(0, laser.LanSyncJitterMs / 2))
             .DefaultIfEmpty(0)
@@ -138,11 +138,12 @@ internal sealed class SynqRayNetworkService
 
     /// <summary>
     /// Outbound path time (half the measured round trip, else the median of the known ones) minus
-    /// the manual offset: a positive offset starts the output later.
+    /// the manual offset: a positive offset starts the output later, after the shared target once
+    /// it is larger than the path time.
     /// </summary>
     private static double GetAdvanceMilliseconds(LaserOutputConfig laser, double fallback)
-        => Math.Max(0, (laser.LanSyncMeasurementValid ? laser.LanSyncOneWayMilliseconds : fallback)
-                       - laser.LanSyncManualOffsetMs);
+        => (laser.LanSyncMeasurementValid ? laser.LanSyncOneWayMilliseconds : fallback)
+           - laser.LanSyncManualOffsetMs;
 
     private static List<LaserOutputConfig> ActiveLasers(IEnumerable<LaserOutputConfig> lasers)
         => lasers.Where(laser => laser.Active && !string.IsNullOrWhiteSpace(laser.Address)).ToList();
