@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using CALDEVIK.LumaxBridge.Protocol;
-
 namespace CALDEVIK.HeliosBridge;
 
 /// <summary>
@@ -11,107 +8,43 @@ internal static class Program
     [STAThread]
     private static async Task Main(string[] args)
     {
-        // Missing or valueless arguments fall back to the default pipe name and to no parent
-        // watch.
-        string pipeName = ReadArgument(args, "--pipe")
-            ?? "AutoLaserStudio.HeliosBridge.v3";
-        int parentProcessId = int.TryParse(
-            ReadArgument(args, "--parent"),
-            out int parsedParent)
-            ? parsedParent
-            : 0;
-        string? logPath = null;
-        if (BridgeLogger.FileLoggingEnabled)
+        // Both arguments are optional. Without --parent, or with a value that is not a positive
+        // number, no parent watch is started.
+        var pipeName = GetArgument(args, "--pipe") ?? "AutoLaserStudio.HeliosBridge.v3";
+        var parentPid = int.TryParse(GetArgument(args, "--parent"), out var value) ? value : 0;
+        using var shutdown = new CancellationTokenSource();
+        var logDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AutoLaserStudio", "Logs");
+        if (BridgeLogger.FileLoggingEnabled) Directory.CreateDirectory(logDirectory);
+        using var logger = new BridgeLogger(BridgeLogger.FileLoggingEnabled ? Path.Combine(logDirectory, "HeliosBridge.log") : null);
+        if (parentPid > 0)
         {
-            string logDir = Path.Combine(
-                Environment.GetFolderPath(
-                    Environment.SpecialFolder.CommonApplicationData),
-                "AutoLaserStudio", "Logs");
-            Directory.CreateDirectory(logDir);
-            logPath = Path.Combine(logDir, "HeliosBridge.log");
-        }
-        using BridgeLogger logger = new(logPath);
-        using HeliosDeviceManager devices = new(logger);
-        using BridgeServer server = new(pipeName, devices, logger, "CALDEVIK.HeliosBridge", "Helios");
-        using CancellationTokenSource shutdown = new();
-        // A parent id of 0 or below, or an unparsable one, means nothing cancels shutdown except
-        // the server ending.
-        Task parentMonitor = parentProcessId > 0
-            ? MonitorParentAsync(parentProcessId, shutdown, logger)
-            : Task.CompletedTask;
-        try
-        {
-            await server.RunAsync(shutdown.Token).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException) when (shutdown.IsCancellationRequested)
-        {
-        }
-        catch (Exception ex)
-        {
-            logger.Write("FATAL", ex.ToString());
-        }
-        finally
-        {
-            // Output stops before the parent monitor is cancelled and awaited, so lasers go dark
-            // even if the monitor throws.
-            devices.StopAll();
-            shutdown.Cancel();
-            try
+            // Every 1.5 s this checks the parent. An exited or unreachable parent cancels
+            // shutdown, which ends RunAsync.
+            _ = Task.Run(async () =>
             {
-                // Errors from the monitor are swallowed here; shutdown is already under way.
-                await parentMonitor.ConfigureAwait(false);
-            }
-            catch
-            {
-            }
+                while (!shutdown.IsCancellationRequested)
+                {
+                    await Task.Delay(1500, shutdown.Token).ConfigureAwait(false);
+                    try { using var process = System.Diagnostics.Process.GetProcessById(parentPid); if (process.HasExited) break; }
+                    catch { break; }
+                }
+                try { shutdown.Cancel(); } catch { }
+            });
         }
+        // Disposal runs in reverse order, so the server stops first and then the channels stop
+        // their output and the library is released.
+        using var devices = new HeliosDeviceManager(logger);
+        using var server = new BridgeServer(pipeName, devices, logger, "CALDEVIK.HeliosBridge", "Helios");
+        try { await server.RunAsync(shutdown.Token).ConfigureAwait(false); }
+        catch (OperationCanceledException) { }
+        catch (Exception exception) { logger.Write("FATAL", exception.ToString()); }
     }
 
-    /// <summary>
-    /// Cancels shutdown when the parent exits or cannot be found, so a vanished host never leaves
-    /// output running.
-    /// </summary>
-    private static async Task MonitorParentAsync(
-        int processId,
-        CancellationTokenSource shutdown,
-        BridgeLogger logger)
+    private static string? GetArgument(string[] args, string name)
     {
-        try
-        {
-            using Process parent = Process.GetProcessById(processId);
-            await parent.WaitForExitAsync(shutdown.Token).ConfigureAwait(false);
-            // Skips the warning when shutdown was already requested, so only a real parent exit is
-            // logged.
-            if (!shutdown.IsCancellationRequested)
-            {
-                logger.Write("WARN", "Parent process ended; stopping Helios output.");
-                shutdown.Cancel();
-            }
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        catch
-        {
-            // A lookup failure, such as the parent having already exited, also triggers shutdown.
-            if (!shutdown.IsCancellationRequested)
-            {
-                shutdown.Cancel();
-            }
-        }
-    }
-
-    private static string? ReadArgument(string[] args, string name)
-    {
-        // Stops one short of the end so a trailing flag with no value returns null instead of
-        // reading past the array.
-        for (int i = 0; i < args.Length - 1; i++)
-        {
-            if (string.Equals(args[i], name, StringComparison.OrdinalIgnoreCase))
-            {
-                return args[i + 1];
-            }
-        }
+        // A flag given as the last argument, with no value after it, is ignored.
+        for (var index = 0; index + 1 < args.Length; index++)
+            if (string.Equals(args[index], name, StringComparison.OrdinalIgnoreCase)) return args[index + 1];
         return null;
     }
 }

@@ -19,6 +19,7 @@ public sealed class EtherDreamDacStandIn : IDisposable
     private readonly List<EtherDreamPoint> _points = new();
     private readonly object _sync = new();
     private int _stopCount;
+    private long _receivedPoints;
 
     private EtherDreamDacStandIn() { }
 
@@ -39,6 +40,9 @@ public sealed class EtherDreamDacStandIn : IDisposable
     }
 
     public int StopCount => Volatile.Read(ref _stopCount);
+
+    /// <summary>All points received since the start; Points keeps only the latest of them.</summary>
+    public long ReceivedPoints => Interlocked.Read(ref _receivedPoints);
 
     public bool WaitForPoints(Func<IReadOnlyList<EtherDreamPoint>, bool> predicate, TimeSpan timeout)
     {
@@ -149,6 +153,7 @@ public sealed class EtherDreamDacStandIn : IDisposable
                     BinaryPrimitives.ReadUInt16LittleEndian(p[16..])));
             }
             if (_points.Count > KeptPoints) _points.RemoveRange(0, _points.Count - KeptPoints);
+            Interlocked.Add(ref _receivedPoints, count);
         }
     }
 
