@@ -160,6 +160,8 @@ public partial class MainWindow : Window
         {
             MessageBox.Show(this, "Die CALDEVIK-Show konnte nicht geöffnet werden:\n\n" + ex.Message,
                 "CALDEVIK-MiniPlayer", MessageBoxButton.OK, MessageBoxImage.Error);
+            // The old or half-applied show was already stopped; it is dropped so it cannot be played.
+            _show = null;
             ShowNameText.Text = "Keine Show geladen";
         }
         finally { IsEnabled = true; }

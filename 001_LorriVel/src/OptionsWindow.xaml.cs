@@ -32,6 +32,7 @@ public partial class OptionsWindow : Window
     private CalibrationPattern _pattern = CalibrationPattern.Grid;
     private bool _testEnabled;
     private bool _safetyTest;
+    private bool _closed;
     private IReadOnlyList<DetectedDacDevice> _detectedDacs = Array.Empty<DetectedDacDevice>();
 
     /// <summary>
@@ -65,6 +66,7 @@ public partial class OptionsWindow : Window
         // after it is gone.
         Closed += (_, _) =>
         {
+            _closed = true;
             CancelNetworkSimulation();
             CancelLanSynchronizationMeasurement();
             _calibrationTimer.Stop();
@@ -436,7 +438,8 @@ public partial class OptionsWindow : Window
     private async void StartTestOutput(bool safety)
     {
         LaserOutputConfig? resolvedLaser = await ResolveReachableTestLaserAsync(showDialogOnFailure: true);
-        if (resolvedLaser is null) return;
+        // A dialog closed during the device scan starts no test output: its teardown already ran.
+        if (resolvedLaser is null || _closed) return;
         if (!resolvedLaser.Active || string.IsNullOrWhiteSpace(resolvedLaser.Address))
         {
             MessageBox.Show(this, "Bitte einen aktiven Laser mit gültiger DAC-Adresse auswählen. Die Auswahl ist jetzt direkt im Trapez- und im Safety-Reiter möglich.", "CALDEVIK-MiniPlayer", MessageBoxButton.OK, MessageBoxImage.Warning);

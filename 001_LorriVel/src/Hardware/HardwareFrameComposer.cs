@@ -904,11 +904,11 @@ internal sealed class HardwareFrameComposer
             double minX = all.Min(p => p.X), maxX = all.Max(p => p.X), minY = all.Min(p => p.Y), maxY = all.Max(p => p.Y);
             double maxAbsX = Math.Max(Math.Abs(minX), Math.Abs(maxX));
             double maxAbsY = Math.Max(Math.Abs(minY), Math.Abs(maxY));
-            // Modes are tried in order. Within canvas bounds plus 5 the points are used as they
-            // are. Values within ±1.5 are treated as normalized. Values within ±6000 use the
-            // centered scale, and anything larger is auto-fitted.
-            var mode = minX >= -5 && maxX <= CanvasWidth + 5 && minY >= -5 && maxY <= CanvasHeight + 5 ? CoordinateMode.Canvas :
-                maxAbsX <= 1.5 && maxAbsY <= 1.5 ? CoordinateMode.Normalized :
+            // Modes are tried in order. Values within ±1.5 are treated as normalized. Within canvas
+            // bounds plus 5 the points are used as they are. Values within ±6000 use the centered
+            // scale, and anything larger is auto-fitted.
+            var mode = maxAbsX <= 1.5 && maxAbsY <= 1.5 ? CoordinateMode.Normalized :
+                minX >= -5 && maxX <= CanvasWidth + 5 && minY >= -5 && maxY <= CanvasHeight + 5 ? CoordinateMode.Canvas :
                 maxAbsX <= 6000 && maxAbsY <= 6000 ? CoordinateMode.Centered10000 : CoordinateMode.AutoFit;
             return new CoordinateMapper(mode, minX, maxX, minY, maxY);
         }

@@ -40,9 +40,9 @@ public sealed class NetworkMonitorService : IDisposable
                 // means none are active.
                 var maxActive = settings.Lasers.Select((laser, index) => laser.Active ? index + 1 : 0).DefaultIfEmpty(0).Max();
                 // Count is laserCount raised to the highest active position, clamped between 1 and
-                // the list size capped at 50. For example, laserCount 3 with index 5 active and 8
-                // configured gives 6.
-                var count = Math.Clamp(Math.Max(laserCount, maxActive), 1, Math.Min(50, settings.Lasers.Count));
+                // the list size capped at 50 (0 when no laser is configured). For example,
+                // laserCount 3 with index 5 active and 8 configured gives 6.
+                var count = Math.Clamp(Math.Max(laserCount, maxActive), Math.Min(1, settings.Lasers.Count), Math.Min(50, settings.Lasers.Count));
                 var probes = settings.Lasers.Take(count).Select(config => ProbeAsync(config, token)).ToArray();
                 var statuses = await Task.WhenAll(probes);
                 StatusUpdated?.Invoke(this, statuses);

@@ -29,9 +29,9 @@ internal static class MambaDriverDiscovery
         foreach (var root in roots)
         {
             IEnumerable<string> files;
-            // A root that cannot be listed is skipped whole. Errors raised later during
-            // enumeration are not caught here.
-            try { files = Directory.EnumerateFiles(root, "*.mld", SearchOption.AllDirectories); }
+            // A root that cannot be listed is skipped whole; subfolders that may not be read are
+            // skipped while enumerating (no attributes are skipped, as with AllDirectories).
+            try { files = Directory.EnumerateFiles(root, "*.mld", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }); }
             catch { continue; }
             foreach (var file in files)
             {

@@ -47,8 +47,8 @@ internal sealed class MambaMldNativeApi : IDisposable
     private bool _disposed;
 
     /// <summary>
-    /// Loading throws if the library or any required export is missing. Only MLNumDevices is
-    /// optional.
+    /// Loading throws if the library or any required export is missing, and frees the library
+    /// again when it was loaded. Only MLNumDevices is optional.
     /// </summary>
     internal MambaMldNativeApi(string path, BridgeLogger logger)
     {
@@ -73,9 +73,8 @@ internal sealed class MambaMldNativeApi : IDisposable
             Handle = _registerDriver(name);
         }
         finally { Marshal.FreeHGlobal(name); }
-        // 0xFFFF from MLRegisterDriver signals failure. The library is left loaded when this
-        // throws.
-        if (Handle == ushort.MaxValue) throw new InvalidOperationException(Path.GetFileName(DriverPath) + " konnte nicht registriert werden.");
+        // 0xFFFF from MLRegisterDriver signals failure. The library is freed before this throws.
+        if (Handle == ushort.MaxValue) { NativeLibrary.Free(_library); throw new InvalidOperationException(Path.GetFileName(DriverPath) + " konnte nicht registriert werden."); }
     }
 
     internal string DriverPath { get; }
@@ -156,7 +155,8 @@ internal sealed class MambaMldNativeApi : IDisposable
 
     private T GetRequired<T>(string name) where T : Delegate
     {
-        if (!NativeLibrary.TryGetExport(_library, name, out var address)) throw new MissingMethodException(Path.GetFileName(DriverPath) + " exportiert " + name + " nicht.");
+        // Only the constructor calls this, so a missing export frees the library before throwing.
+        if (!NativeLibrary.TryGetExport(_library, name, out var address)) { NativeLibrary.Free(_library); throw new MissingMethodException(Path.GetFileName(DriverPath) + " exportiert " + name + " nicht."); }
         return Marshal.GetDelegateForFunctionPointer<T>(address);
     }
 

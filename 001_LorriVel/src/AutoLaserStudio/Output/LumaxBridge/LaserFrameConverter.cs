@@ -229,11 +229,19 @@ internal static class LaserFrameConverter
             if (IsScannerReadyPointFigureSegment(segment))
             {
                 // Alle sichtbaren Punkte liegen am selben Ziel: caldevik gehaltener Einzelpunkt ausgeben.
-                if (IsVisible(firstColor))
-                    AddDwell(output, first, firstColor, ScannerReadyPointVisibleDwellPoints, calibration);
-                // The cursor moves to the segment's last point even though only the first point
-                // was drawn.
-                AddDwell(output, first, Colors.Black, ScannerReadyOutgoingBlankDwellPoints, calibration);
+                // The dot is held at the first visible point; blank points before it are only
+                // travelled through, as a blank move elsewhere in a segment is.
+                int dotIndex = Enumerable.Range(0, segment.Points.Count).First(i => IsVisible(segment.ColorAt(i)));
+                Point dot = segment.Points[dotIndex];
+                if (dotIndex > 0)
+                {
+                    AddInterpolatedPath(output, first, dot, Colors.Black, Colors.Black, ScannerReadyBlankStepDac, calibration);
+                    AddDwell(output, dot, Colors.Black, ScannerReadyIncomingBlankDwellPoints, calibration);
+                }
+                AddDwell(output, dot, segment.ColorAt(dotIndex), ScannerReadyPointVisibleDwellPoints, calibration);
+                // The cursor moves to the segment's last point even though only one point was
+                // drawn.
+                AddDwell(output, dot, Colors.Black, ScannerReadyOutgoingBlankDwellPoints, calibration);
                 cursor = segment.Points[segment.Points.Count - 1];
                 continue;
             }
@@ -490,6 +498,7 @@ internal static class LaserFrameConverter
         int visiblePoints = source.Count - blankPoints;
         double visibleAccumulator = visiblePoints <= 0 ? 0.0 : (double)visibleBudget / visiblePoints;
         double accumulator = 0.0;
+        int blankRun = 0;
         var result = new List<BridgePoint20>(maximum);
 
         foreach (var point in source)
@@ -499,15 +508,16 @@ internal static class LaserFrameConverter
 
             if (point.IsBlank)
             {
-                // A blank point is skipped when the previous kept point is also blank and the
-                // result count is odd, so runs of blank points are thinned.
-                if (result.Count > 0 && result[result.Count - 1].IsBlank && result.Count % 2 != 0)
+                // Every second point of a run of blank points is skipped, so each run is halved
+                // and keeps its dwells and moves in shortened form.
+                if (result.Count > 0 && result[result.Count - 1].IsBlank && blankRun++ % 2 != 0)
                     continue;
 
                 result.Add(point);
                 continue;
             }
 
+            blankRun = 0;
             accumulator += visibleAccumulator;
             if (accumulator >= 1.0)
             {

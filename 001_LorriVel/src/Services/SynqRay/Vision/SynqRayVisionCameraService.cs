@@ -486,9 +486,9 @@ public sealed class SynqRayVisionCameraService : IDisposable
                     // frame and the frame after a size change report 0.
                     if (!previousGrayscale.Empty() && previousGrayscale.Rows == grayscale.Rows && previousGrayscale.Cols == grayscale.Cols)
                     {
-                        // For 8-bit images OpenCV clamps negative results to 0, so only pixels
-                        // that became brighter contribute to the difference.
-                        Cv2.Subtract(grayscale, previousGrayscale, difference);
+                        // The absolute difference counts pixels that became brighter and pixels
+                        // that became darker alike.
+                        Cv2.Absdiff(grayscale, previousGrayscale, difference);
                         Cv2.Threshold(difference, changedMask, 24, 255, ThresholdTypes.Binary);
                         changedArea = grayscale.Total() <= 0 ? 0 : Cv2.CountNonZero(changedMask) * 100d / grayscale.Total();
                         // For example a mean difference of 4 and 1.5% of pixels changed by more
@@ -581,6 +581,8 @@ public sealed class SynqRayVisionCameraService : IDisposable
         {
             for (int index = 0; index < 3; index++)
             {
+                // A cancelled start disposes the reopened capture, which the caller never receives.
+                if (cancellationToken.IsCancellationRequested) capture.Dispose();
                 cancellationToken.ThrowIfCancellationRequested();
                 capture.Read(warmup);
             }
