@@ -1,6 +1,6 @@
 /*
  * Stand-in MLD driver for tests and development; it is not the real driver and drives no hardware.
- * Written from the bridge's calls (002_CALDEVIK/src/MambaLegacyBridge/MambaMldNativeApi.cs): it
+ * Written from the bridge's calls (CALDEVIK.MambaLegacyBridge/src/MambaLegacyBridge/MambaMldNativeApi.cs): it
  * offers two outputs, checks the order of the calls (register, init device, init show, params,
  * draw) and appends what it is asked to draw or halt to the file named by MAMBA_DRIVER_LOG.
  */
