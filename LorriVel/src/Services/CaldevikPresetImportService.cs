@@ -93,19 +93,19 @@ public sealed class CaldevikPresetImportService
                 for (var index = 0; index < Math.Min(3, preset.SafetyZones.Count); index++)
                 {
                     var source = preset.SafetyZones[index];
-                    var target_zone = target.Safety.Zones[index];
+                    var targetZone = target.Safety.Zones[index];
                     // Zone numbers are 1-based, e.g. the first entry becomes Index 1.
-                    target_zone.Index = index + 1;
-                    target_zone.Visible = source.Visible;
-                    target_zone.X = source.X;
-                    target_zone.Y = source.Y;
-                    target_zone.Width = source.Width;
-                    target_zone.Height = source.Height;
+                    targetZone.Index = index + 1;
+                    targetZone.Visible = source.Visible;
+                    targetZone.X = source.X;
+                    targetZone.Y = source.Y;
+                    targetZone.Width = source.Width;
+                    targetZone.Height = source.Height;
                     // The preset field YawY maps onto Yaw.
-                    target_zone.Yaw = source.YawY;
-                    target_zone.OffsetZ = source.OffsetZ;
-                    target_zone.DimStrength = source.DimStrength;
-                    target_zone.Mode = source.Mode ?? target.Safety.Mode;
+                    targetZone.Yaw = source.YawY;
+                    targetZone.OffsetZ = source.OffsetZ;
+                    targetZone.DimStrength = source.DimStrength;
+                    targetZone.Mode = source.Mode ?? target.Safety.Mode;
                 }
             }
             else
@@ -127,20 +127,20 @@ public sealed class CaldevikPresetImportService
                 // Id is 1-based, e.g. Id 3 goes to slot 2; an Id of 0 or below falls back to the
                 // entry's position in the list. Two entries that resolve to the same slot both
                 // write it, and the later one wins.
-                var sourceIndex = parsed.Id > 0 ? parsed.Id - 1 : preset.Lasers?.IndexOf(parsed) ?? 0;
+                var slotIndex = parsed.Id > 0 ? parsed.Id - 1 : preset.Lasers?.IndexOf(parsed) ?? 0;
                 // Lasers whose slot lies outside the available slots are skipped without an error.
-                if (sourceIndex < 0 || sourceIndex >= target.Lasers.Count)
+                if (slotIndex < 0 || slotIndex >= target.Lasers.Count)
                 {
                     continue;
                 }
 
-                var laser = target.Lasers[sourceIndex];
+                var laser = target.Lasers[slotIndex];
                 // LaserId is rewritten from the slot so it always matches its position.
-                laser.LaserId = sourceIndex + 1;
+                laser.LaserId = slotIndex + 1;
                 laser.Active = parsed.Active;
                 // A blank device name gives a display name such as "Laser 4" for slot 3, while
                 // DeviceName stays empty.
-                laser.DisplayName = string.IsNullOrWhiteSpace(parsed.OutputDeviceName) ? $"Laser {sourceIndex + 1}" : parsed.OutputDeviceName;
+                laser.DisplayName = string.IsNullOrWhiteSpace(parsed.OutputDeviceName) ? $"Laser {slotIndex + 1}" : parsed.OutputDeviceName;
                 laser.DeviceKind = parsed.OutputDeviceKind ?? string.Empty;
                 laser.DeviceName = parsed.OutputDeviceName ?? string.Empty;
                 laser.Address = parsed.OutputDeviceAddress ?? string.Empty;

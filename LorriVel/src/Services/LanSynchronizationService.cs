@@ -6,8 +6,8 @@ using LorriVel.Models;
 namespace LorriVel.Services;
 
 /// <summary>
-/// Ermittelt für jede aktive Ethernet-Laeyserausgabe die einfache ICMP-Echo-Laufzeit
-/// und kompensiert diese caldevik gemeinsame Hardware-Release-Zeit. Es ist bewusst kein
+/// Ermittelt für jede aktive Ethernet-Laserausgabe die einfache ICMP-Echo-Laufzeit
+/// und kompensiert diese als gemeinsame Hardware-Release-Zeit. Es ist bewusst kein
 /// vollständiges synthetisches IEEE-1588/PTP-Slave-Protokoll: Die LaserCube-Firmware
 /// bestätigt zyklische UDP-Streaming-Daten nicht additiv, liefert keine aussagekräftigen
 /// 64-Bit-DAC-Zeitstempel und soll nicht mit exotischem Multicast überflutet werden.
@@ -86,7 +86,7 @@ internal sealed class LanSynchronizationService
 
         // Vorheizen von DNS/ARP/ICMP-Stack, ohne die eigentliche Messreihe zu beeinflussen.
         try { await ping.SendPingAsync(address, PingTimeoutMilliseconds).ConfigureAwait(false); }
-        catch { /* Die produktive Schleife erfasst und zählt denselben Fehlerfall caldevik Verlust. */ }
+        catch { /* Die produktive Schleife erfasst und zählt denselben Fehlerfall als Verlust. */ }
 
         for (int sample = 0; sample < samples; sample++)
         {
@@ -166,15 +166,15 @@ internal sealed class LanSynchronizationService
         double maxEffective = lasers.Max(laser => GetEffectivePathLatencyMilliseconds(laser, fallbackLatency, settings));
         // Half of the largest measured jitter is added once on top, so the slowest path still
         // lands inside the shared release window.
-        double maxManualLead = lasers.Where(laser => laser.LanSyncMeasurementValid)
+        double halfMaxJitter = lasers.Where(laser => laser.LanSyncMeasurementValid)
             .Select(laser => Math.Max(0, laser.LanSyncJitterMs / 2))
             .DefaultIfEmpty(0)
             .Max();
         // Der gemeinsame Release reserviert die größte hinzunehmende Verzögerung.
         // Das hier errechnete gemeinsame Lead enthält bereits die einmalige globale
         // Sicherheitsmarge. Diese darf nicht für jeden Laser erneut hinzuaddiert werden.
-        return Math.Clamp(maxEffective + maxManualLead + settings.LanSynchronizationSafetyMarginMs,
-            0, settings.LanSynchronizationMaximumCompensationMs + maxManualLead + settings.LanSynchronizationSafetyMarginMs);
+        return Math.Clamp(maxEffective + halfMaxJitter + settings.LanSynchronizationSafetyMarginMs,
+            0, settings.LanSynchronizationMaximumCompensationMs + halfMaxJitter + settings.LanSynchronizationSafetyMarginMs);
     }
 
     internal static IReadOnlyList<HardwareLaserFrame> ApplySchedule(

@@ -100,7 +100,7 @@ internal sealed class NetworkSimulationService
             long nextProgressTick = 0;
             // This contour count matches the upper bound of the calibration search, so the extreme
             // burst uses the densest test image the search can reach.
-            const int extremeFrameSamples = 160;
+            const int extremeContourCount = 160;
             while (totalWatch.Elapsed.TotalSeconds < durationSeconds)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -176,13 +176,13 @@ internal sealed class NetworkSimulationService
             progress?.Report(new NetworkSimulationProgress(94,
                 "Separater 10.000-Punkte-Extremstoß wird einmalig gemessen …"));
 
-            // Der Extremstoß ist nicht Teil der Dauerlast und wird nur einmal caldevik Einzelbild gemessen.
+            // Der Extremstoß ist nicht Teil der Dauerlast und wird nur einmal als Einzelbild gemessen.
             composer.ResetEightDegreeState();
             // The extreme burst is timed once and kept out of the cycle list; it shows up only in
             // the extreme fields of the result.
             var extremeStart = Stopwatch.GetTimestamp();
             var extremeFrames = composer.ComposeNetworkStress(
-                simulationSettings, laserCount, extremeFrameSamples, cancellationToken);
+                simulationSettings, laserCount, extremeContourCount, cancellationToken);
             long extremeBytes = 0;
             long extremePoints = 0;
             foreach (var frame in extremeFrames)
@@ -247,12 +247,12 @@ internal sealed class NetworkSimulationService
             var tightRealisticCycles = p95 <= targetCycleMs && missedPercent <= 10.0;
             var stableLink = linkLoadPercent <= 70.0;
             var acceptableLink = linkLoadPercent <= 90.0;
-            var extremeWithinBudget = worstCaseRemainingMs > 0;
+            var worstCaseWithinBudget = worstCaseRemainingMs > 0;
 
             // Stable requires the 80 percent cycle reserve, at most 70 percent link load and a
             // positive time budget. Tight accepts up to one full frame period, 90 percent link
             // load and a budget deficit of less than one frame period.
-            var verdict = stableRealisticCycles && stableLink && extremeWithinBudget
+            var verdict = stableRealisticCycles && stableLink && worstCaseWithinBudget
                 ? NetworkSimulationVerdict.Stable
                 : tightRealisticCycles && acceptableLink && worstCaseRemainingMs > -targetCycleMs
                     ? NetworkSimulationVerdict.Tight
@@ -410,7 +410,7 @@ internal sealed class NetworkSimulationService
         }
 
         // Die Simulation darf auch ohne angeschlossene oder konfigurierte DACs laufen.
-        // Dann dient das erste Profil caldevik Vorlage.
+        // Dann dient das erste Profil als Vorlage.
         usedConnectedProfiles = false;
         // This fallback requires Lasers to hold at least one entry; SnapshotSettings pads the list
         // to 50, so the snapshot always does.

@@ -228,7 +228,7 @@ internal static class LaserFrameConverter
             // held dot. Their lines are not interpolated.
             if (IsScannerReadyPointFigureSegment(segment))
             {
-                // Alle sichtbaren Punkte liegen am selben Ziel: caldevik gehaltener Einzelpunkt ausgeben.
+                // Alle sichtbaren Punkte liegen am selben Ziel: als gehaltener Einzelpunkt ausgeben.
                 // The dot is held at the first visible point; blank points before it are only
                 // travelled through, as a blank move elsewhere in a segment is.
                 int dotIndex = Enumerable.Range(0, segment.Points.Count).First(i => IsVisible(segment.ColorAt(i)));
@@ -454,8 +454,8 @@ internal static class LaserFrameConverter
     /// <summary>
     /// Multiplying by 257 maps byte 255 to 65535 exactly.
     /// </summary>
-    private static ushort Scale(byte value, double alpha) =>
-        (ushort)Math.Clamp(Math.Round(value * 257.0 * Math.Clamp(alpha, 0.0, 1.0)), 0.0, DacRange);
+    private static ushort Scale(byte value, double factor) =>
+        (ushort)Math.Clamp(Math.Round(value * 257.0 * Math.Clamp(factor, 0.0, 1.0)), 0.0, DacRange);
 
     private static double ClampGain(double value)
     {
@@ -496,7 +496,7 @@ internal static class LaserFrameConverter
         int blankPoints = source.Count(point => point.IsBlank);
         int visibleBudget = Math.Max(1, maximum - Math.Min(blankPoints, maximum / 3));
         int visiblePoints = source.Count - blankPoints;
-        double visibleAccumulator = visiblePoints <= 0 ? 0.0 : (double)visibleBudget / visiblePoints;
+        double visibleKeepRatio = visiblePoints <= 0 ? 0.0 : (double)visibleBudget / visiblePoints;
         double accumulator = 0.0;
         int blankRun = 0;
         var result = new List<BridgePoint20>(maximum);
@@ -518,7 +518,7 @@ internal static class LaserFrameConverter
             }
 
             blankRun = 0;
-            accumulator += visibleAccumulator;
+            accumulator += visibleKeepRatio;
             if (accumulator >= 1.0)
             {
                 result.Add(point);

@@ -73,11 +73,11 @@ public sealed class SynqRayVisionAnalyzer
 
         double median = Median(differences);
         // Median absolute deviation, a spread measure that one outlier frame barely moves.
-        double deviations = Median(differences.Select(value => Math.Abs(value - median)).OrderBy(value => value).ToArray());
+        double medianAbsoluteDeviation = Median(differences.Select(value => Math.Abs(value - median)).OrderBy(value => value).ToArray());
         // The margin is the largest of 0.45, ten deviations and 1.25 times the median. Example:
         // median 1.0, deviation 0.1 gives 1.0 + max(0.45, 1.0, 1.25) = 2.25.
-        double threshold = median + Math.Max(0.45, Math.Max(deviations * 10.0, median * 1.25));
-        return new SynqRayVisionBaseline(median, deviations, threshold, differences.Length);
+        double threshold = median + Math.Max(0.45, Math.Max(medianAbsoluteDeviation * 10.0, median * 1.25));
+        return new SynqRayVisionBaseline(median, medianAbsoluteDeviation, threshold, differences.Length);
     }
 
     public async Task<SynqRayVisionFlashDetection?> WaitForFlashAsync(

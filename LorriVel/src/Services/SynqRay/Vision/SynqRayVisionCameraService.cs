@@ -418,7 +418,7 @@ public sealed class SynqRayVisionCameraService : IDisposable
             using Mat changedMask = new();
             using Mat luminanceThreshold = new();
             using Mat hsv = new();
-            using Mat goldMask = new();
+            using Mat saturatedColorMask = new();
             using Mat markerMask = new();
 
             while (!cancellationToken.IsCancellationRequested)
@@ -469,8 +469,8 @@ public sealed class SynqRayVisionCameraService : IDisposable
                     // Marker pixels are those with gray level above 205, or HSV saturation at
                     // least 72 and value at least 145 of any hue, combined with OR.
                     Cv2.Threshold(grayscale, luminanceThreshold, 205, 255, ThresholdTypes.Binary);
-                    Cv2.InRange(hsv, new Scalar(0, 72, 145), new Scalar(179, 255, 255), goldMask);
-                    Cv2.BitwiseOr(luminanceThreshold, goldMask, markerMask);
+                    Cv2.InRange(hsv, new Scalar(0, 72, 145), new Scalar(179, 255, 255), saturatedColorMask);
+                    Cv2.BitwiseOr(luminanceThreshold, saturatedColorMask, markerMask);
 
                     double luminance = Cv2.Mean(grayscale).Val0;
                     // Coverage is a percentage of the analysed pixels; for example 5,120 marker
