@@ -503,7 +503,7 @@ internal sealed class HardwareFrameComposer
     {
         bool found = false;
         Point first = default;
-        const double tolerance2 = SinglePointTolerance * SinglePointTolerance;
+        const double toleranceSquared = SinglePointTolerance * SinglePointTolerance;
         for (int i = 0; i < segment.Points.Count; i++)
         {
             var color = segment.ColorAt(i);
@@ -527,7 +527,7 @@ internal sealed class HardwareFrameComposer
             double dy = point.Y - first.Y;
             // Example: the tolerance of 0.75 allows points within 0.75 canvas units of the first
             // lit point.
-            if (dx * dx + dy * dy > tolerance2)
+            if (dx * dx + dy * dy > toleranceSquared)
                 return false;
         }
         // An all-black segment returns false and is left as it is.
@@ -742,8 +742,8 @@ internal sealed class HardwareFrameComposer
             double t = i / 32d;
             // Example: the cross arms span 108 units, from 586 to 694 around x = 640. The circle
             // radius is 54 × 0.72 ≈ 38.9.
-            horizontal.Add(new Point(640 - 54 + 108 * t, CenterY));
-            vertical.Add(new Point(CenterX, 380 - 54 + 108 * t));
+            horizontal.Add(new Point(CenterX - 54 + 108 * t, CenterY));
+            vertical.Add(new Point(CenterX, CenterY - 54 + 108 * t));
         }
         for (int i = 0; i <= 64; i++)
         {

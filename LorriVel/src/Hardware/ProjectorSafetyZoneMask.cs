@@ -370,20 +370,20 @@ internal sealed class ProjectorSafetyZoneMask
     private static bool TryGetSegmentIntersectionParameter(Point start, Point end, Point a, Point b, out double t)
     {
         t = 0;
-        double r = end.X - start.X;
-        double s = end.Y - start.Y;
-        double q = b.X - a.X;
-        double w = b.Y - a.Y;
-        double denominetor = r * w - s * q;
+        double segmentDx = end.X - start.X;
+        double segmentDy = end.Y - start.Y;
+        double edgeDx = b.X - a.X;
+        double edgeDy = b.Y - a.Y;
+        double denominator = segmentDx * edgeDy - segmentDy * edgeDx;
         // Parallel or nearly parallel edges give no breakpoint.
-        if (Math.Abs(denominetor) < Epsilon) return false;
-        double qpx = a.X - start.X;
-        double qpy = a.Y - start.Y;
-        double line = (qpx * s - qpy * r) / denominetor;
-        t = (qpx * w - qpy * q) / denominetor;
+        if (Math.Abs(denominator) < Epsilon) return false;
+        double toEdgeStartX = a.X - start.X;
+        double toEdgeStartY = a.Y - start.Y;
+        double edgeT = (toEdgeStartX * segmentDy - toEdgeStartY * segmentDx) / denominator;
+        t = (toEdgeStartX * edgeDy - toEdgeStartY * edgeDx) / denominator;
         // The returned t is the position along start→end. Hits within Epsilon of either end are
         // excluded because those ends already bound the segment.
-        return t > Epsilon && t < 0.999999 && line >= -Epsilon && line <= 1.0 + Epsilon;
+        return t > Epsilon && t < 0.999999 && edgeT >= -Epsilon && edgeT <= 1.0 + Epsilon;
     }
 
     private static void AddUnique(List<double> values, double value)

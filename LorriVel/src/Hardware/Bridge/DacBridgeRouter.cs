@@ -117,23 +117,23 @@ internal sealed class DacBridgeRouter : IDisposable
     /// </summary>
     private BridgeConnection SelectBridge(string address, string deviceKind)
     {
-        string text = address.Trim();
+        string trimmedAddress = address.Trim();
         string kind = deviceKind ?? string.Empty;
-        if (text.StartsWith("etherdream:", StringComparison.OrdinalIgnoreCase)
+        if (trimmedAddress.StartsWith("etherdream:", StringComparison.OrdinalIgnoreCase)
             || kind.Contains("Ether Dream", StringComparison.OrdinalIgnoreCase))
         {
             return _etherDream;
         }
 
-        if (text.StartsWith("helios:", StringComparison.OrdinalIgnoreCase)
-            || text.StartsWith("idn:", StringComparison.OrdinalIgnoreCase)
+        if (trimmedAddress.StartsWith("helios:", StringComparison.OrdinalIgnoreCase)
+            || trimmedAddress.StartsWith("idn:", StringComparison.OrdinalIgnoreCase)
             || kind.Contains("Helios", StringComparison.OrdinalIgnoreCase)
             || kind.Contains("IDN", StringComparison.OrdinalIgnoreCase))
         {
             return _helios;
         }
 
-        return text.StartsWith("mamba:", StringComparison.OrdinalIgnoreCase)
+        return trimmedAddress.StartsWith("mamba:", StringComparison.OrdinalIgnoreCase)
             || kind.Contains("Mamba", StringComparison.OrdinalIgnoreCase)
             ? _mamba
             : _lumax;
