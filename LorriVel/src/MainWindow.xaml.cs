@@ -464,17 +464,17 @@ public partial class MainWindow : Window
 
     private int ResolveDisplayLaserCount()
     {
-        var configuredCount = _show?.EffectiveLaserCount ?? 1;
+        var showLaserCount = _show?.EffectiveLaserCount ?? 1;
         // Yields the 1-based position of the highest active slot, not the number of active slots.
         // If only slot 7 is active, this gives 7, so every output up to the last active one stays
         // visible.
-        var activeCount = _settings.Lasers
+        var highestActiveSlot = _settings.Lasers
             .Select((laser, index) => laser.Active ? index + 1 : 0)
             .DefaultIfEmpty(0)
             .Max();
         // The larger of the show's laser count and the highest active slot, capped to 1..50. For
         // example, a show with 4 lasers and slot 7 active displays 7 outputs.
-        return Math.Clamp(Math.Max(configuredCount, activeCount), 1, 50);
+        return Math.Clamp(Math.Max(showLaserCount, highestActiveSlot), 1, 50);
     }
 
     private void Hardware_StatusChanged(object? sender, HardwareOutputStatus status)

@@ -175,8 +175,7 @@ public partial class OptionsWindow : Window
             DacScanButton.IsEnabled = false;
             DacAssignmentStatusText.Text = "Angeschlossene DACs werden gesucht …";
             DacAssignmentStatusText.Foreground = Brushes.LightBlue;
-            IReadOnlyList<DetectedDacDevice> devices = await _hardware.ScanConnectedOutputDevicesAsync();
-            _detectedDacs = devices;
+            _detectedDacs = await _hardware.ScanConnectedOutputDevicesAsync();
             DetectedDacComboBox.ItemsSource = _detectedDacs;
             LaserOutputConfig? selected = _viewModel.SelectedLaser;
             DetectedDacDevice? assigned = selected is null ? null : _detectedDacs.FirstOrDefault(device =>
@@ -310,9 +309,9 @@ public partial class OptionsWindow : Window
     /// </summary>
     private static bool DeviceAddressesEqual(string? left, string? right)
     {
-        string a = (left ?? string.Empty).Trim();
-        string b = (right ?? string.Empty).Trim();
-        return string.Equals(DacAddressUtility.NormalizeIdentity(a), DacAddressUtility.NormalizeIdentity(b), StringComparison.OrdinalIgnoreCase);
+        string trimmedLeft = (left ?? string.Empty).Trim();
+        string trimmedRight = (right ?? string.Empty).Trim();
+        return string.Equals(DacAddressUtility.NormalizeIdentity(trimmedLeft), DacAddressUtility.NormalizeIdentity(trimmedRight), StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -103,13 +103,13 @@ public sealed class MiniTimelineView : FrameworkElement
             {
                 var lanes = _show.EffectiveLaserCount;
                 var duration = _show.Timeline.DurationSeconds;
-                const double labelWidth = 22;
+                const double labelHeight = 22;
                 // The top 22 px are kept for the time label. Lanes are at least 5 px tall, so with
                 // many projectors they can run past the bottom.
-                var laneHeight = Math.Max(5, (ActualHeight - labelWidth - 4) / lanes);
+                var laneHeight = Math.Max(5, (ActualHeight - labelHeight - 4) / lanes);
                 for (var laser = 0; laser < lanes; laser++)
                 {
-                    var y = labelWidth + laser * laneHeight;
+                    var y = labelHeight + laser * laneHeight;
                     // Only even lanes get a tinted band, which gives alternating stripes.
                     if ((laser & 1) == 0)
                     {
@@ -131,7 +131,7 @@ public sealed class MiniTimelineView : FrameworkElement
                     var width = Math.Max(1, ev.DurationSeconds / duration * ActualWidth);
                     // Tracks step down by 12% of the lane height, capped at track 3. Higher tracks
                     // overlap track 3.
-                    var y = labelWidth + ev.ProjectorIndex * laneHeight + Math.Min(3, ev.TrackIndex) * laneHeight * 0.12;
+                    var y = labelHeight + ev.ProjectorIndex * laneHeight + Math.Min(3, ev.TrackIndex) * laneHeight * 0.12;
                     var h = Math.Max(2, laneHeight * 0.7);
                     var color = TrackColor(ev.TrackIndex);
                     dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(180, color.R, color.G, color.B)), null, new Rect(x, y, width, h), 1, 1);

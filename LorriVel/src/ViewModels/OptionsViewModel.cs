@@ -54,15 +54,15 @@ public sealed class OptionsViewModel : ObservableObject
     public void RefreshLanSynchronizationLasers()
     {
         // Materialised before Clear, so the query is fully evaluated before the list is emptied.
-        var references = Settings.Lasers
+        var lanLasers = Settings.Lasers
             .Where(laser => laser.Active && !string.IsNullOrWhiteSpace(laser.Address))
             .OrderBy(laser => laser.LaserId)
             .ToArray();
 
         LanSynchronizationLasers.Clear();
-        foreach (var reference in references)
+        foreach (var laser in lanLasers)
         {
-            LanSynchronizationLasers.Add(reference);
+            LanSynchronizationLasers.Add(laser);
         }
     }
 }
