@@ -149,11 +149,10 @@ internal sealed class OutputDeviceChannel : IDisposable
                 EnsureOpen();
                 EnsureShutter(open: true);
 
-                var primePointsPerSecond = pps;
-                var blackPrime = BuildBlackPrimeFrame(points[0], primePointsPerSecond);
-                if (!_send(_handle, blackPrime, primePointsPerSecond))
+                var blackPrime = BuildBlackPrimeFrame(points[0], pps);
+                if (!_send(_handle, blackPrime, pps))
                     throw new IOException("The black prime frame was rejected by " + _address + ".");
-                _logger.Write("CHANNEL", $"Black prime accepted by '{_address}': Handle={_handle}; Points={blackPrime.Length}; PPS={primePointsPerSecond}.");
+                _logger.Write("CHANNEL", $"Black prime accepted by '{_address}': Handle={_handle}; Points={blackPrime.Length}; PPS={pps}.");
                 // A false result means output was disabled or shutdown began during positioning,
                 // so the outer loop starts over instead of sending the visible frame.
                 if (!WaitForPrimeBufferOrThrow()) continue;
@@ -182,8 +181,7 @@ internal sealed class OutputDeviceChannel : IDisposable
                     // first sending another frame at the old rate.
                     if (ConsumePpsRestartRequest())
                     {
-                        var requestedPps = _pps;
-                        _logger.Write("CHANNEL", $"Reopening '{_address}' for changed scanner PPS={requestedPps}.");
+                        _logger.Write("CHANNEL", $"Reopening '{_address}' for changed scanner PPS={_pps}.");
                         CloseSafely();
                         break;
                     }

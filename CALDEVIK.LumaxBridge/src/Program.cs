@@ -56,7 +56,7 @@ internal static class Program
         }
         finally
         {
-            // The helper is the hardware owner in the hardened architecture.
+            // The helper is the hardware owner.
             // Any shutdown path must stop every initialized scanner before the
             // DLLs are unloaded by disposable resources.
             devices.StopAll();
