@@ -77,8 +77,8 @@ internal sealed class HeliosDeviceChannel : IDisposable
                 // everything before the newest due frame.
                 _scheduled.Sort((left, right) =>
                     left.ReleaseAtMilliseconds.CompareTo(right.ReleaseAtMilliseconds));
-                // Keeps only the eight entries at the front of the sorted list, which are the
-                // earliest release times; later-timed frames beyond that are dropped.
+                // Keeps only the eight entries at the end of the sorted list, which are the
+                // latest release times; the earliest frames beyond that are dropped.
                 if (_scheduled.Count > 8)
                     _scheduled.RemoveRange(0, _scheduled.Count - 8);
             }
