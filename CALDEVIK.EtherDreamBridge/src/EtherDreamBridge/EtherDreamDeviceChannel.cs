@@ -116,10 +116,10 @@ internal sealed class EtherDreamDeviceChannel : IDisposable
 
                 if (stream is null || client is null || !client.Connected)
                 {
-                    client = new TcpClient(System.Net.Sockets.AddressFamily.InterNetwork) { NoDelay = true };
+                    client = new TcpClient(AddressFamily.InterNetwork) { NoDelay = true };
                     using CancellationTokenSource connectTimeout = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
                     connectTimeout.CancelAfter(TimeSpan.FromSeconds(3));
-                    await client.ConnectAsync(_device.IpAddress, 7765, connectTimeout.Token).ConfigureAwait(false);
+                    await client.ConnectAsync(_device.IpAddress, EtherDreamProtocol.ControlPort, connectTimeout.Token).ConfigureAwait(false);
                     stream = client.GetStream();
                     EtherDreamResponse greeting = await EtherDreamProtocol.ReadInitialResponseAsync(stream, connectTimeout.Token).ConfigureAwait(false);
                     if (!greeting.IsAck) throw new IOException($"Ether Dream meldet beim Verbindungsaufbau '{(char)greeting.ResponseCode}'.");

@@ -32,7 +32,7 @@ internal sealed record EtherDreamDeviceInfo(
     /// </summary>
     internal static EtherDreamDeviceInfo Parse(ReadOnlySpan<byte> packet, IPAddress sourceAddress)
     {
-        if (packet.Length < 36) throw new InvalidDataException("Ether-Dream-Broadcast ist unvollständig.");
+        if (packet.Length < EtherDreamProtocol.BroadcastSize) throw new InvalidDataException("Ether-Dream-Broadcast ist unvollständig.");
         string mac = string.Join(":", packet[..6].ToArray().Select(value => value.ToString("X2")));
         ushort hardware = BinaryPrimitives.ReadUInt16LittleEndian(packet.Slice(6, 2));
         ushort software = BinaryPrimitives.ReadUInt16LittleEndian(packet.Slice(8, 2));

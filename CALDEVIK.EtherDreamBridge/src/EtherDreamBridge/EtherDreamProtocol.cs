@@ -120,9 +120,8 @@ internal static class EtherDreamProtocol
         {
             return parsed;
         }
-        char responseCode = (char)parsed.ResponseCode;
         throw new IOException(
-            $"Ether Dream meldet '{responseCode}' für Befehl '{(char)command[0]}'.");
+            $"Ether Dream meldet '{(char)parsed.ResponseCode}' für Befehl '{(char)command[0]}'.");
     }
 
     /// <summary>
